@@ -26,7 +26,7 @@ namespace CommonAIClient.Replay
         public string Title;
         public string Author;
         public DateTime Time = DateTime.Now;
-        public string Version = "1.0.0";
+        public string Version = VERSION_1_0;
         public int SceneID;
         public string ResVersion;
      
